@@ -1777,6 +1777,7 @@ namespace StatsForSYDARIA {
 
                             ErrorLog.Log("Reading " + fileName);
                         } catch {
+                            continue;
                         }
                         try {
                             foreach (XElement box in xRoot.Descendants("nhl-boxscore")) {
