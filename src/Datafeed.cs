@@ -282,6 +282,17 @@ namespace StatsForSYDARIA {
             return true;
         }
         /// <summary>
+        /// Undoes the writes of a reader that failed after its BEGIN, so the next BEGIN on the
+        /// shared connection does not commit them. Sent on every failure; without an open
+        /// transaction it does nothing.
+        /// </summary>
+        private void DBRollback() {
+            try {
+                this.m_dbCommand.CommandText = "ROLLBACK";
+                this.m_dbCommand.ExecuteNonQuery();
+            } catch { }
+        }
+        /// <summary>
         /// Deletes every file in downloadDir. An error stops at the first file that cannot be
         /// deleted and is only logged.
         /// </summary>
@@ -542,7 +553,8 @@ namespace StatsForSYDARIA {
                 }
 
                 // BEGIN and COMMIT are sent as plain statements on the shared connection, so the
-                // inserts, updates and deletes of this pass are committed together.
+                // inserts, updates and deletes of this pass are committed together, or rolled
+                // back together in the catch below.
                 this.m_dbCommand.CommandText = "BEGIN";
                 this.m_dbCommand.ExecuteNonQuery();
 
@@ -656,6 +668,7 @@ namespace StatsForSYDARIA {
 
             } catch (Exception ex) {
                 ErrorLog.Log(ex.Message);
+                this.DBRollback();
             }
         }
         private void ReadTeamLeaders() {
@@ -929,6 +942,7 @@ namespace StatsForSYDARIA {
 
             } catch (Exception ex) {
                 ErrorLog.Log(ex.Message);
+                this.DBRollback();
             }
         }
         /// <summary>
@@ -1185,6 +1199,7 @@ namespace StatsForSYDARIA {
 
             } catch (Exception ex) {
                 ErrorLog.Log(ex.Message);
+                this.DBRollback();
             }
         }        
         /// <summary>
@@ -1285,7 +1300,7 @@ namespace StatsForSYDARIA {
                                 player.lname = (string)rankee.Element("name").Attribute("last-name");
                                 player.stat = (string)rankee.Element("stat").Attribute("stat");
                                 // A team id not in m_teamTricodes throws and sends the whole pass
-                                // to the catch below, skipping COMMIT.
+                                // to the catch below, which rolls back this file's writes.
                                 player.team = this.m_teamTricodes[(int)rankee.Element("team-code").Attribute("id")];
                                 players.Add(player);
 
@@ -1370,6 +1385,7 @@ namespace StatsForSYDARIA {
 
             } catch (Exception ex) {
                 ErrorLog.Log(ex.Message);
+                this.DBRollback();
             }
         }
         /// <summary>
@@ -1497,6 +1513,7 @@ namespace StatsForSYDARIA {
 
             } catch (Exception ex) {
                 ErrorLog.Log(ex.Message);
+                this.DBRollback();
             }
         }
         private void ReadStandings() {
@@ -1601,6 +1618,7 @@ namespace StatsForSYDARIA {
 
             } catch (Exception ex) {
                 ErrorLog.Log(ex.Message);
+                this.DBRollback();
             }
         }
         /// <summary>

@@ -39,5 +39,16 @@ namespace StatsForSYDARIA.Tests {
             Assert.Equal("E. Gagnon", Tag("NHL Playoffs Goals Leaders", "name"));
             Assert.Equal("mtl", Tag("NHL Playoffs Goals Leaders", "team"));
         }
+
+        [Fact]
+        public void AFailedLeadersFileWritesNothingBeforeTheNextFile() {
+            Teams();
+            Write(Leaders, "<leaders>" + Category(1, Ranking("1", false, "Alex Carter", "30")) + Category(2, Ranking("1", false, "Zed Unknown", "40", 99)) + "</leaders>");
+            Write(LeadersPost, "<leaders>" + Category(1, Ranking("1", false, "Eric Gagnon", "9", 8)) + "</leaders>");
+
+            new Datafeed().ReadFeed(true);
+
+            Assert.Equal(new[] { "NHL Playoffs Goals Leaders" }, Rows("SELECT name FROM story_topic"));
+        }
     }
 }
