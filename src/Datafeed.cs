@@ -434,10 +434,11 @@ namespace StatsForSYDARIA {
                 if (xReader.HasRows) {
                     while (xReader.Read()) {
                         int datafeedID = 0;
-                        string datafeedChar = xReader.GetString(1);
+                        string datafeedChar = xReader.IsDBNull(1) ? string.Empty : xReader.GetString(1);
                         // Only "NHL<number>" values map, e.g. "NHL21" gives key 21; other rows in
-                        // the league are skipped. This reads the code column, so a code changed in
-                        // the database wins over the feed alias.
+                        // the league, those without a datafeedChar too, are skipped. This reads
+                        // the code column, so a code changed in the database wins over the feed
+                        // alias.
                         if (datafeedChar.StartsWith("NHL") && int.TryParse(datafeedChar.Substring(3), out datafeedID)) {
                             if (!this.m_teamTricodes.ContainsKey(datafeedID)) {
                                 this.m_teamTricodes.Add(datafeedID, xReader.GetString(0));
