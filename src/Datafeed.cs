@@ -524,7 +524,8 @@ namespace StatsForSYDARIA {
                 int leafiesTopicID = 0;
                 // Maps a feed player global-id to the card story already stored for it. Story rows
                 // with a NULL datafeedID are not loaded, so they are never updated or deleted
-                // here. Two stories with the same datafeedID make Add throw and abort the update.
+                // here. Of two stories with the same datafeedID only the first is loaded; the
+                // other is left alone the same way.
                 Dictionary<int, CurrentLeaf> existingLeafIDs = new Dictionary<int, CurrentLeaf>();
                 this.m_dbCommand.CommandText = "SELECT id FROM story_topic WHERE name='Leafs Player Cards'";
                 MySqlDataReader reader = this.m_dbCommand.ExecuteReader();
@@ -536,7 +537,7 @@ namespace StatsForSYDARIA {
                     reader = this.m_dbCommand.ExecuteReader();
                     if (reader.HasRows) {
                         while (reader.Read()) {
-                            if (!reader.IsDBNull(1)) {
+                            if (!reader.IsDBNull(1) && !existingLeafIDs.ContainsKey(reader.GetInt32(1))) {
                                 CurrentLeaf leaf = new CurrentLeaf();
                                 leaf.id = reader.GetInt32(0);
                                 existingLeafIDs.Add(reader.GetInt32(1), leaf);

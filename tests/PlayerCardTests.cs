@@ -26,5 +26,19 @@ namespace StatsForSYDARIA.Tests {
             Assert.Equal("", Card(2));
             Assert.Empty(Rows("SELECT ID FROM story_tag WHERE storyID NOT IN (SELECT ID FROM story)"));
         }
+
+        [Fact]
+        public void ARepeatedCardKeepsTheFirstAndDoesNotStopThePass() {
+            long topic = Execute("INSERT INTO story_topic (name, broadcastName) VALUES ('Leafs Player Cards', 'Leafs Player Cards')");
+            Execute("INSERT INTO story (header, storyText, topicID, datafeedID, output) VALUES ('Alex Carter', 'Player Card', @p0, 1, 0), ('Alex Carter', 'Player Card', @p0, 1, 0)", topic);
+            Teams();
+            Write(PlayerStats, "<stats>" + Player(21, 1, "Alex Carter", goals: 5, position: "C", number: 34) + "</stats>");
+
+            new Datafeed().ReadFeed(true);
+
+            Assert.Equal(new[] { "position=C|1", "jersey=34|1" },
+                         Rows("SELECT CONCAT(t.`key`, '=', t.value), s.ID = (SELECT MIN(ID) FROM story) FROM story s JOIN story_tag t ON t.storyID = s.ID WHERE s.datafeedID = 1 ORDER BY t.ID"));
+            Assert.Equal("5", Tag("TOR Goals Leaders", "stat"));
+        }
     }
 }
