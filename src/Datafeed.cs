@@ -1886,26 +1886,24 @@ namespace StatsForSYDARIA {
 
             try {
                 bool visitor;
-                int butt;
+                int sequence;
                 string name;
-                List<string> numbers;
+                List<string> lastNames;
                 int saves, temp;
 
                 foreach (XElement goaltenders in xBoxscore.Descendants("goaltenders")) {
                     visitor = (string)goaltenders.Attribute("team") == "visitors";
                     goalies = string.Empty;
                     saves = 0;
-                    numbers = new List<string>();
+                    lastNames = new List<string>();
 
                     /* Only using the last name at the moment "First Last" */
                     foreach (XElement goaltender in goaltenders.Descendants("goaltender")) {
-                        butt = 0;
-                        if (int.TryParse((string)goaltender.Element("stint-details").Element("stint-detail").Element("goalie-sequence").Attribute("sequence"), out butt)) {
-                            XElement name2 = goaltender.Element("name");
-                            name = (string)name2.Attribute("last-name");
-                            // numbers holds last names.
-                            if (!numbers.Contains(name)) {
-                                numbers.Add(name);
+                        sequence = 0;
+                        if (int.TryParse((string)goaltender.Element("stint-details").Element("stint-detail").Element("goalie-sequence").Attribute("sequence"), out sequence)) {
+                            name = (string)goaltender.Element("name").Attribute("last-name");
+                            if (!lastNames.Contains(name)) {
+                                lastNames.Add(name);
                                 if (goalies.Length > 0) {
                                     goalies += "/";
                                 }
