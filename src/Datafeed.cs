@@ -560,13 +560,13 @@ namespace StatsForSYDARIA {
                 this.m_dbCommand.CommandText = "BEGIN";
                 this.m_dbCommand.ExecuteNonQuery();
 
-                foreach (TeamPlayer lap in currentLeafs) {
-                    if (existingLeafIDs.ContainsKey(lap.id)) {  // Update
+                foreach (TeamPlayer player in currentLeafs) {
+                    if (existingLeafIDs.ContainsKey(player.id)) {  // Update
                         // Marked before the writes, so a player whose update fails below still
                         // keeps the card instead of being deleted at the end.
-                        existingLeafIDs[lap.id].found = true;
+                        existingLeafIDs[player.id].found = true;
 
-                        int sydariaStoryID = existingLeafIDs[lap.id].id;
+                        int sydariaStoryID = existingLeafIDs[player.id].id;
                         try {
                             // position and jersey are written as insert-or-update, so skater
                             // cards, which are created without them, gain them on the next run
@@ -576,10 +576,10 @@ namespace StatsForSYDARIA {
                             bool exists = reader.HasRows;
                             reader.Close();
                             if (exists) {
-                                this.SetQuery("UPDATE story_tag SET value = @p0 WHERE storyID = @p1 AND `key` = 'position'", lap.position, sydariaStoryID);
+                                this.SetQuery("UPDATE story_tag SET value = @p0 WHERE storyID = @p1 AND `key` = 'position'", player.position, sydariaStoryID);
                                 this.m_dbCommand.ExecuteNonQuery();
                             } else {
-                                this.SetQuery("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES (@p0, 'position', @p1, 'text')", sydariaStoryID, lap.position);
+                                this.SetQuery("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES (@p0, 'position', @p1, 'text')", sydariaStoryID, player.position);
                                 this.m_dbCommand.ExecuteNonQuery();
                             }
 
@@ -588,28 +588,28 @@ namespace StatsForSYDARIA {
                             exists = reader.HasRows;
                             reader.Close();
                             if (exists) {
-                                this.m_dbCommand.CommandText = string.Format("UPDATE story_tag SET value = '{0}' WHERE storyID = {1} AND `key` = 'jersey'", lap.jerseyNumber, sydariaStoryID);
+                                this.m_dbCommand.CommandText = string.Format("UPDATE story_tag SET value = '{0}' WHERE storyID = {1} AND `key` = 'jersey'", player.jerseyNumber, sydariaStoryID);
                                 this.m_dbCommand.ExecuteNonQuery();
                             } else {
-                                this.m_dbCommand.CommandText = string.Format("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES ({0}, 'jersey', '{1}', 'number')", sydariaStoryID, lap.jerseyNumber);
+                                this.m_dbCommand.CommandText = string.Format("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES ({0}, 'jersey', '{1}', 'number')", sydariaStoryID, player.jerseyNumber);
                                 this.m_dbCommand.ExecuteNonQuery();
                             }
 
                             // The stat tags are only updated, never inserted, so a card without
                             // one of these keys stays without it.
-                            if (lap.isGoalie) {
-                                this.m_dbCommand.CommandText = string.Format("UPDATE story_tag SET value = '{0}' WHERE storyID = {1} AND `key` = 'gp'", lap.gp, sydariaStoryID);
+                            if (player.isGoalie) {
+                                this.m_dbCommand.CommandText = string.Format("UPDATE story_tag SET value = '{0}' WHERE storyID = {1} AND `key` = 'gp'", player.gp, sydariaStoryID);
                                 this.m_dbCommand.ExecuteNonQuery();
-                                this.SetQuery("UPDATE story_tag SET value = @p0 WHERE storyID = @p1 AND `key` = 'sv%'", lap.savePercentage, sydariaStoryID);
+                                this.SetQuery("UPDATE story_tag SET value = @p0 WHERE storyID = @p1 AND `key` = 'sv%'", player.savePercentage, sydariaStoryID);
                                 this.m_dbCommand.ExecuteNonQuery();
-                                this.SetQuery("UPDATE story_tag SET value = @p0 WHERE storyID = @p1 AND `key` = 'gaa'", lap.gaa, sydariaStoryID);
+                                this.SetQuery("UPDATE story_tag SET value = @p0 WHERE storyID = @p1 AND `key` = 'gaa'", player.gaa, sydariaStoryID);
                                 this.m_dbCommand.ExecuteNonQuery();
                             } else {
-                                this.m_dbCommand.CommandText = string.Format("UPDATE story_tag SET value = '{0}' WHERE storyID = {1} AND `key` = 'g'", lap.goals, sydariaStoryID);
+                                this.m_dbCommand.CommandText = string.Format("UPDATE story_tag SET value = '{0}' WHERE storyID = {1} AND `key` = 'g'", player.goals, sydariaStoryID);
                                 this.m_dbCommand.ExecuteNonQuery();
-                                this.m_dbCommand.CommandText = string.Format("UPDATE story_tag SET value = '{0}' WHERE storyID = {1} AND `key` = 'a'", lap.assists, sydariaStoryID);
+                                this.m_dbCommand.CommandText = string.Format("UPDATE story_tag SET value = '{0}' WHERE storyID = {1} AND `key` = 'a'", player.assists, sydariaStoryID);
                                 this.m_dbCommand.ExecuteNonQuery();
-                                this.m_dbCommand.CommandText = string.Format("UPDATE story_tag SET value = '{0}' WHERE storyID = {1} AND `key` = 'pts'", lap.points, sydariaStoryID);
+                                this.m_dbCommand.CommandText = string.Format("UPDATE story_tag SET value = '{0}' WHERE storyID = {1} AND `key` = 'pts'", player.points, sydariaStoryID);
                                 this.m_dbCommand.ExecuteNonQuery();
                             }
                         } catch {
@@ -618,40 +618,40 @@ namespace StatsForSYDARIA {
                             continue;
                         }
                     } else { // Create
-                        string fullname = string.Format("{0} {1}", lap.fname, lap.lname);
+                        string fullname = string.Format("{0} {1}", player.fname, player.lname);
 
-                        this.SetQuery("INSERT INTO story (header, storyText, topicID, datafeedID, output) VALUES (@p0, 'Player Card', @p1, @p2, 0)", fullname, leafiesTopicID, lap.id);
+                        this.SetQuery("INSERT INTO story (header, storyText, topicID, datafeedID, output) VALUES (@p0, 'Player Card', @p1, @p2, 0)", fullname, leafiesTopicID, player.id);
                         this.m_dbCommand.ExecuteNonQuery();
 
                         int sydariaStoryID = (int)this.m_dbCommand.LastInsertedId;
 
-                        this.SetQuery("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES (@p0, 'fname', @p1, 'text')", sydariaStoryID, lap.fname);
+                        this.SetQuery("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES (@p0, 'fname', @p1, 'text')", sydariaStoryID, player.fname);
                         this.m_dbCommand.ExecuteNonQuery();
-                        this.SetQuery("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES (@p0, 'lname', @p1, 'text')", sydariaStoryID, lap.lname);
+                        this.SetQuery("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES (@p0, 'lname', @p1, 'text')", sydariaStoryID, player.lname);
                         this.m_dbCommand.ExecuteNonQuery();
 
                         // Goalie cards get position and jersey at creation. Skater cards get them
                         // through the update path on the next changed file.
-                        if (lap.isGoalie) {
-                            this.SetQuery("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES (@p0, 'position', @p1, 'text')", sydariaStoryID, lap.position);
+                        if (player.isGoalie) {
+                            this.SetQuery("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES (@p0, 'position', @p1, 'text')", sydariaStoryID, player.position);
                             this.m_dbCommand.ExecuteNonQuery();
-                            this.m_dbCommand.CommandText = string.Format("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES ({0}, 'jersey', '{1}', 'number')", sydariaStoryID, lap.jerseyNumber);
+                            this.m_dbCommand.CommandText = string.Format("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES ({0}, 'jersey', '{1}', 'number')", sydariaStoryID, player.jerseyNumber);
                             this.m_dbCommand.ExecuteNonQuery();
-                            this.m_dbCommand.CommandText = string.Format("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES ({0}, 'gp', '{1}', 'number')", sydariaStoryID, lap.gp);
+                            this.m_dbCommand.CommandText = string.Format("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES ({0}, 'gp', '{1}', 'number')", sydariaStoryID, player.gp);
                             this.m_dbCommand.ExecuteNonQuery();
-                            this.SetQuery("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES (@p0, 'sv%', @p1, 'number')", sydariaStoryID, lap.savePercentage);
+                            this.SetQuery("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES (@p0, 'sv%', @p1, 'number')", sydariaStoryID, player.savePercentage);
                             this.m_dbCommand.ExecuteNonQuery();
-                            this.SetQuery("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES (@p0, 'gaa', @p1, 'number')", sydariaStoryID, lap.gaa);
+                            this.SetQuery("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES (@p0, 'gaa', @p1, 'number')", sydariaStoryID, player.gaa);
                             this.m_dbCommand.ExecuteNonQuery();
                         } else {
                             // false is formatted as "False".
                             this.m_dbCommand.CommandText = string.Format("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES ({0}, 'isgoalie', '{1}', 'boolean')", sydariaStoryID, false);
                             this.m_dbCommand.ExecuteNonQuery();
-                            this.m_dbCommand.CommandText = string.Format("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES ({0}, 'g', '{1}', 'number')", sydariaStoryID, lap.goals);
+                            this.m_dbCommand.CommandText = string.Format("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES ({0}, 'g', '{1}', 'number')", sydariaStoryID, player.goals);
                             this.m_dbCommand.ExecuteNonQuery();
-                            this.m_dbCommand.CommandText = string.Format("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES ({0}, 'a', '{1}', 'number')", sydariaStoryID, lap.assists);
+                            this.m_dbCommand.CommandText = string.Format("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES ({0}, 'a', '{1}', 'number')", sydariaStoryID, player.assists);
                             this.m_dbCommand.ExecuteNonQuery();
-                            this.m_dbCommand.CommandText = string.Format("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES ({0}, 'pts', '{1}', 'number')", sydariaStoryID, lap.points);
+                            this.m_dbCommand.CommandText = string.Format("INSERT INTO story_tag (storyID, `key`, `value`, `type`) VALUES ({0}, 'pts', '{1}', 'number')", sydariaStoryID, player.points);
                             this.m_dbCommand.ExecuteNonQuery();
                         }
                     }
