@@ -1984,7 +1984,7 @@ namespace StatsForSYDARIA {
             try {
                 bool visitor;
                 int id;
-                Skater skater2;
+                Skater myskater;
                 foreach (XElement skaters in xBoxscore.Descendants("skaters")) {
                     visitor = (string)skaters.Attribute("team") == "visitors";
                     foreach (XElement skater in skaters.Descendants("skater")) {
@@ -1992,20 +1992,20 @@ namespace StatsForSYDARIA {
                         int.TryParse((string)skater.Element("player-code").Attribute("id"), out id);
                         if (id != -1) {
                             if (visitor) {
-                                skater2 = this.m_games[i].vskaters[id];
+                                myskater = this.m_games[i].vskaters[id];
                             } else {
-                                skater2 = this.m_games[i].hskaters[id];
+                                myskater = this.m_games[i].hskaters[id];
                             }
-                            if (skater2 == null) {
+                            if (myskater == null) {
                                 return;
                             }
 
-                            int.TryParse((string)skater.Element("goals").Attribute("goals"), out skater2.goals);
+                            int.TryParse((string)skater.Element("goals").Attribute("goals"), out myskater.goals);
 
-                            int.TryParse((string)skater.Element("assists").Attribute("assists"), out skater2.assists);
+                            int.TryParse((string)skater.Element("assists").Attribute("assists"), out myskater.assists);
 
                             // Points are derived: 1 goal and 2 assists give 3.
-                            skater2.points = skater2.goals + skater2.assists;
+                            myskater.points = myskater.goals + myskater.assists;
                         }
                     }
                 }
