@@ -747,7 +747,7 @@ namespace StatsForSYDARIA {
                     // which ends the pass in the catch below.
                     var teamPoints = from player in currentTeamLeaders where (player.isGoalie == false) orderby player.points descending select new TeamLeader { name = player.fname[0] + ". " + player.lname, stat = player.points.ToString() };
                     var topPoints = teamPoints.Take(10).ToList();
-                    string leagueRank = string.Empty;
+                    string tieRank = string.Empty;
                     string currentStat = string.Empty;
                     // Tie ranking over the list already cut to ten. A stat equal to the next one
                     // opens a tie, labelled "T" plus its 1-based position, and later entries with
@@ -761,17 +761,17 @@ namespace StatsForSYDARIA {
                         // still shows "10", because Take(10) removed the 11th before ranking.
                         if (ldr+1 < topPoints.Count()) {
                             if (topPoints[ldr].stat == currentStat) {
-                                topPoints[ldr].rank = leagueRank;
+                                topPoints[ldr].rank = tieRank;
                             } else if (topPoints[ldr].stat == topPoints[ldr + 1].stat) {
                                 currentStat = topPoints[ldr].stat;
-                                leagueRank = string.Format("T{0}", ldr + 1);
-                                topPoints[ldr].rank = leagueRank;
+                                tieRank = string.Format("T{0}", ldr + 1);
+                                topPoints[ldr].rank = tieRank;
                             } else {
                                 topPoints[ldr].rank = (ldr + 1).ToString();
                             }
                         } else {
                             if (topPoints[ldr].stat == currentStat) {
-                                topPoints[ldr].rank = leagueRank;
+                                topPoints[ldr].rank = tieRank;
                             } else {
                                 topPoints[ldr].rank = (ldr + 1).ToString();
                             }
@@ -781,23 +781,23 @@ namespace StatsForSYDARIA {
 
                     var teamGoals = from player in currentTeamLeaders where (player.isGoalie == false) orderby player.goals descending select new TeamLeader { name = player.fname[0] + ". " + player.lname, stat = player.goals.ToString() };
                     var topGoals = teamGoals.Take(10).ToList();
-                    leagueRank = string.Empty;
+                    tieRank = string.Empty;
                     currentStat = string.Empty;
 
                     for (int ldr = 0; ldr < topGoals.Count(); ldr++) {
                         if (ldr + 1 < topGoals.Count()) {
                             if (topGoals[ldr].stat == currentStat) {
-                                topGoals[ldr].rank = leagueRank;
+                                topGoals[ldr].rank = tieRank;
                             } else if (topGoals[ldr].stat == topGoals[ldr + 1].stat) {
                                 currentStat = topGoals[ldr].stat;
-                                leagueRank = string.Format("T{0}", ldr + 1);
-                                topGoals[ldr].rank = leagueRank;
+                                tieRank = string.Format("T{0}", ldr + 1);
+                                topGoals[ldr].rank = tieRank;
                             } else {
                                 topGoals[ldr].rank = (ldr + 1).ToString();
                             }
                         } else {
                             if (topGoals[ldr].stat == currentStat) {
-                                topGoals[ldr].rank = leagueRank;
+                                topGoals[ldr].rank = tieRank;
                             } else {
                                 topGoals[ldr].rank = (ldr + 1).ToString();
                             }
@@ -807,23 +807,23 @@ namespace StatsForSYDARIA {
 
                     var teamAssists = from player in currentTeamLeaders where (player.isGoalie == false) orderby player.assists descending select new TeamLeader { name = player.fname[0] + ". " + player.lname, stat = player.assists.ToString() };
                     var topAssists = teamAssists.Take(10).ToList();
-                    leagueRank = string.Empty;
+                    tieRank = string.Empty;
                     currentStat = string.Empty;
 
                     for (int ldr = 0; ldr < topAssists.Count(); ldr++) {
                         if (ldr + 1 < topAssists.Count()) {
                             if (topAssists[ldr].stat == currentStat) {
-                                topAssists[ldr].rank = leagueRank;
+                                topAssists[ldr].rank = tieRank;
                             } else if (topAssists[ldr].stat == topAssists[ldr + 1].stat) {
                                 currentStat = topAssists[ldr].stat;
-                                leagueRank = string.Format("T{0}", ldr + 1);
-                                topAssists[ldr].rank = leagueRank;
+                                tieRank = string.Format("T{0}", ldr + 1);
+                                topAssists[ldr].rank = tieRank;
                             } else {
                                 topAssists[ldr].rank = (ldr + 1).ToString();
                             }
                         } else {
                             if (topAssists[ldr].stat == currentStat) {
-                                topAssists[ldr].rank = leagueRank;
+                                topAssists[ldr].rank = tieRank;
                             } else {
                                 topAssists[ldr].rank = (ldr + 1).ToString();
                             }
@@ -835,23 +835,23 @@ namespace StatsForSYDARIA {
                     // +5, 0, -3. Ordering uses the int, not this text.
                     var teamPlusMinus = from player in currentTeamLeaders where (player.isGoalie == false) orderby player.plusMinus descending select new TeamLeader { name = player.fname[0] + ". " + player.lname, stat = player.plusMinus <= 0 ? player.plusMinus.ToString() : "+" + player.plusMinus.ToString() };
                     var topPlusMinus = teamPlusMinus.Take(10).ToList();
-                    leagueRank = string.Empty;
+                    tieRank = string.Empty;
                     currentStat = string.Empty;
 
                     for (int ldr = 0; ldr < topPlusMinus.Count(); ldr++) {
                         if (ldr + 1 < topPlusMinus.Count()) {
                             if (topPlusMinus[ldr].stat == currentStat) {
-                                topPlusMinus[ldr].rank = leagueRank;
+                                topPlusMinus[ldr].rank = tieRank;
                             } else if (topPlusMinus[ldr].stat == topPlusMinus[ldr + 1].stat) {
                                 currentStat = topPlusMinus[ldr].stat;
-                                leagueRank = string.Format("T{0}", ldr + 1);
-                                topPlusMinus[ldr].rank = leagueRank;
+                                tieRank = string.Format("T{0}", ldr + 1);
+                                topPlusMinus[ldr].rank = tieRank;
                             } else {
                                 topPlusMinus[ldr].rank = (ldr + 1).ToString();
                             }
                         } else {
                             if (topPlusMinus[ldr].stat == currentStat) {
-                                topPlusMinus[ldr].rank = leagueRank;
+                                topPlusMinus[ldr].rank = tieRank;
                             } else {
                                 topPlusMinus[ldr].rank = (ldr + 1).ToString();
                             }
@@ -861,23 +861,23 @@ namespace StatsForSYDARIA {
 
                     var teamGWG = from player in currentTeamLeaders where (player.isGoalie == false) orderby player.gameWinningGoals descending select new TeamLeader { name = player.fname[0] + ". " + player.lname, stat = player.gameWinningGoals.ToString() };
                     var topGWG = teamGWG.Take(10).ToList();
-                    leagueRank = string.Empty;
+                    tieRank = string.Empty;
                     currentStat = string.Empty;
 
                     for (int ldr = 0; ldr < topGWG.Count(); ldr++) {
                         if (ldr + 1 < topGWG.Count()) {
                             if (topGWG[ldr].stat == currentStat) {
-                                topGWG[ldr].rank = leagueRank;
+                                topGWG[ldr].rank = tieRank;
                             } else if (topGWG[ldr].stat == topGWG[ldr + 1].stat) {
                                 currentStat = topGWG[ldr].stat;
-                                leagueRank = string.Format("T{0}", ldr + 1);
-                                topGWG[ldr].rank = leagueRank;
+                                tieRank = string.Format("T{0}", ldr + 1);
+                                topGWG[ldr].rank = tieRank;
                             } else {
                                 topGWG[ldr].rank = (ldr + 1).ToString();
                             }
                         } else {
                             if (topGWG[ldr].stat == currentStat) {
-                                topGWG[ldr].rank = leagueRank;
+                                topGWG[ldr].rank = tieRank;
                             } else {
                                 topGWG[ldr].rank = (ldr + 1).ToString();
                             }
@@ -887,23 +887,23 @@ namespace StatsForSYDARIA {
 
                     var teamPPG = from player in currentTeamLeaders where (player.isGoalie == false) orderby player.powerPlayGoals descending select new TeamLeader { name = player.fname[0] + ". " + player.lname, stat = player.powerPlayGoals.ToString() };
                     var topPPG = teamPPG.Take(10).ToList();
-                    leagueRank = string.Empty;
+                    tieRank = string.Empty;
                     currentStat = string.Empty;
 
                     for (int ldr = 0; ldr < topPPG.Count(); ldr++) {
                         if (ldr + 1 < topPPG.Count()) {
                             if (topPPG[ldr].stat == currentStat) {
-                                topPPG[ldr].rank = leagueRank;
+                                topPPG[ldr].rank = tieRank;
                             } else if (topPPG[ldr].stat == topPPG[ldr + 1].stat) {
                                 currentStat = topPPG[ldr].stat;
-                                leagueRank = string.Format("T{0}", ldr + 1);
-                                topPPG[ldr].rank = leagueRank;
+                                tieRank = string.Format("T{0}", ldr + 1);
+                                topPPG[ldr].rank = tieRank;
                             } else {
                                 topPPG[ldr].rank = (ldr + 1).ToString();
                             }
                         } else {
                             if (topPPG[ldr].stat == currentStat) {
-                                topPPG[ldr].rank = leagueRank;
+                                topPPG[ldr].rank = tieRank;
                             } else {
                                 topPPG[ldr].rank = (ldr + 1).ToString();
                             }
@@ -915,23 +915,23 @@ namespace StatsForSYDARIA {
                     // and tie tests work on its text as the feed formats it.
                     var teamGaa = from player in currentTeamLeaders where (player.isGoalie == true) orderby player.gaa select new TeamLeader { name = player.fname[0] + ". " + player.lname, stat = player.gaa };
                     var topGaa = teamGaa.Take(10).ToList();
-                    leagueRank = string.Empty;
+                    tieRank = string.Empty;
                     currentStat = string.Empty;
 
                     for (int ldr = 0; ldr < topGaa.Count(); ldr++) {
                         if (ldr + 1 < topGaa.Count()) {
                             if (topGaa[ldr].stat == currentStat) {
-                                topGaa[ldr].rank = leagueRank;
+                                topGaa[ldr].rank = tieRank;
                             } else if (topGaa[ldr].stat == topGaa[ldr + 1].stat) {
                                 currentStat = topGaa[ldr].stat;
-                                leagueRank = string.Format("T{0}", ldr + 1);
-                                topGaa[ldr].rank = leagueRank;
+                                tieRank = string.Format("T{0}", ldr + 1);
+                                topGaa[ldr].rank = tieRank;
                             } else {
                                 topGaa[ldr].rank = (ldr + 1).ToString();
                             }
                         } else {
                             if (topGaa[ldr].stat == currentStat) {
-                                topGaa[ldr].rank = leagueRank;
+                                topGaa[ldr].rank = tieRank;
                             } else {
                                 topGaa[ldr].rank = (ldr + 1).ToString();
                             }
@@ -1017,22 +1017,22 @@ namespace StatsForSYDARIA {
 
                     var teamPoints = from player in currentTeamLeaders where (player.isGoalie == false) orderby player.points descending select new TeamLeader { name = player.fname[0] + ". " + player.lname, stat = player.points.ToString() };
                     var topPoints = teamPoints.Take(10).ToList();
-                    string leagueRank = string.Empty;
+                    string tieRank = string.Empty;
                     string currentStat = string.Empty;
                     for (int ldr = 0; ldr < topPoints.Count(); ldr++) {
                         if (ldr + 1 < topPoints.Count()) {
                             if (topPoints[ldr].stat == currentStat) {
-                                topPoints[ldr].rank = leagueRank;
+                                topPoints[ldr].rank = tieRank;
                             } else if (topPoints[ldr].stat == topPoints[ldr + 1].stat) {
                                 currentStat = topPoints[ldr].stat;
-                                leagueRank = string.Format("T{0}", ldr + 1);
-                                topPoints[ldr].rank = leagueRank;
+                                tieRank = string.Format("T{0}", ldr + 1);
+                                topPoints[ldr].rank = tieRank;
                             } else {
                                 topPoints[ldr].rank = (ldr + 1).ToString();
                             }
                         } else {
                             if (topPoints[ldr].stat == currentStat) {
-                                topPoints[ldr].rank = leagueRank;
+                                topPoints[ldr].rank = tieRank;
                             } else {
                                 topPoints[ldr].rank = (ldr + 1).ToString();
                             }
@@ -1042,23 +1042,23 @@ namespace StatsForSYDARIA {
 
                     var teamGoals = from player in currentTeamLeaders where (player.isGoalie == false) orderby player.goals descending select new TeamLeader { name = player.fname[0] + ". " + player.lname, stat = player.goals.ToString() };
                     var topGoals = teamGoals.Take(10).ToList();
-                    leagueRank = string.Empty;
+                    tieRank = string.Empty;
                     currentStat = string.Empty;
 
                     for (int ldr = 0; ldr < topGoals.Count(); ldr++) {
                         if (ldr + 1 < topGoals.Count()) {
                             if (topGoals[ldr].stat == currentStat) {
-                                topGoals[ldr].rank = leagueRank;
+                                topGoals[ldr].rank = tieRank;
                             } else if (topGoals[ldr].stat == topGoals[ldr + 1].stat) {
                                 currentStat = topGoals[ldr].stat;
-                                leagueRank = string.Format("T{0}", ldr + 1);
-                                topGoals[ldr].rank = leagueRank;
+                                tieRank = string.Format("T{0}", ldr + 1);
+                                topGoals[ldr].rank = tieRank;
                             } else {
                                 topGoals[ldr].rank = (ldr + 1).ToString();
                             }
                         } else {
                             if (topGoals[ldr].stat == currentStat) {
-                                topGoals[ldr].rank = leagueRank;
+                                topGoals[ldr].rank = tieRank;
                             } else {
                                 topGoals[ldr].rank = (ldr + 1).ToString();
                             }
@@ -1068,23 +1068,23 @@ namespace StatsForSYDARIA {
 
                     var teamAssists = from player in currentTeamLeaders where (player.isGoalie == false) orderby player.assists descending select new TeamLeader { name = player.fname[0] + ". " + player.lname, stat = player.assists.ToString() };
                     var topAssists = teamAssists.Take(10).ToList();
-                    leagueRank = string.Empty;
+                    tieRank = string.Empty;
                     currentStat = string.Empty;
 
                     for (int ldr = 0; ldr < topAssists.Count(); ldr++) {
                         if (ldr + 1 < topAssists.Count()) {
                             if (topAssists[ldr].stat == currentStat) {
-                                topAssists[ldr].rank = leagueRank;
+                                topAssists[ldr].rank = tieRank;
                             } else if (topAssists[ldr].stat == topAssists[ldr + 1].stat) {
                                 currentStat = topAssists[ldr].stat;
-                                leagueRank = string.Format("T{0}", ldr + 1);
-                                topAssists[ldr].rank = leagueRank;
+                                tieRank = string.Format("T{0}", ldr + 1);
+                                topAssists[ldr].rank = tieRank;
                             } else {
                                 topAssists[ldr].rank = (ldr + 1).ToString();
                             }
                         } else {
                             if (topAssists[ldr].stat == currentStat) {
-                                topAssists[ldr].rank = leagueRank;
+                                topAssists[ldr].rank = tieRank;
                             } else {
                                 topAssists[ldr].rank = (ldr + 1).ToString();
                             }
@@ -1094,23 +1094,23 @@ namespace StatsForSYDARIA {
 
                     var teamPlusMinus = from player in currentTeamLeaders where (player.isGoalie == false) orderby player.plusMinus descending select new TeamLeader { name = player.fname[0] + ". " + player.lname, stat = player.plusMinus <= 0 ? player.plusMinus.ToString() : "+" + player.plusMinus.ToString() };
                     var topPlusMinus = teamPlusMinus.Take(10).ToList();
-                    leagueRank = string.Empty;
+                    tieRank = string.Empty;
                     currentStat = string.Empty;
 
                     for (int ldr = 0; ldr < topPlusMinus.Count(); ldr++) {
                         if (ldr + 1 < topPlusMinus.Count()) {
                             if (topPlusMinus[ldr].stat == currentStat) {
-                                topPlusMinus[ldr].rank = leagueRank;
+                                topPlusMinus[ldr].rank = tieRank;
                             } else if (topPlusMinus[ldr].stat == topPlusMinus[ldr + 1].stat) {
                                 currentStat = topPlusMinus[ldr].stat;
-                                leagueRank = string.Format("T{0}", ldr + 1);
-                                topPlusMinus[ldr].rank = leagueRank;
+                                tieRank = string.Format("T{0}", ldr + 1);
+                                topPlusMinus[ldr].rank = tieRank;
                             } else {
                                 topPlusMinus[ldr].rank = (ldr + 1).ToString();
                             }
                         } else {
                             if (topPlusMinus[ldr].stat == currentStat) {
-                                topPlusMinus[ldr].rank = leagueRank;
+                                topPlusMinus[ldr].rank = tieRank;
                             } else {
                                 topPlusMinus[ldr].rank = (ldr + 1).ToString();
                             }
@@ -1120,23 +1120,23 @@ namespace StatsForSYDARIA {
 
                     var teamGWG = from player in currentTeamLeaders where (player.isGoalie == false) orderby player.gameWinningGoals descending select new TeamLeader { name = player.fname[0] + ". " + player.lname, stat = player.gameWinningGoals.ToString() };
                     var topGWG = teamGWG.Take(10).ToList();
-                    leagueRank = string.Empty;
+                    tieRank = string.Empty;
                     currentStat = string.Empty;
 
                     for (int ldr = 0; ldr < topGWG.Count(); ldr++) {
                         if (ldr + 1 < topGWG.Count()) {
                             if (topGWG[ldr].stat == currentStat) {
-                                topGWG[ldr].rank = leagueRank;
+                                topGWG[ldr].rank = tieRank;
                             } else if (topGWG[ldr].stat == topGWG[ldr + 1].stat) {
                                 currentStat = topGWG[ldr].stat;
-                                leagueRank = string.Format("T{0}", ldr + 1);
-                                topGWG[ldr].rank = leagueRank;
+                                tieRank = string.Format("T{0}", ldr + 1);
+                                topGWG[ldr].rank = tieRank;
                             } else {
                                 topGWG[ldr].rank = (ldr + 1).ToString();
                             }
                         } else {
                             if (topGWG[ldr].stat == currentStat) {
-                                topGWG[ldr].rank = leagueRank;
+                                topGWG[ldr].rank = tieRank;
                             } else {
                                 topGWG[ldr].rank = (ldr + 1).ToString();
                             }
@@ -1146,23 +1146,23 @@ namespace StatsForSYDARIA {
 
                     var teamPPG = from player in currentTeamLeaders where (player.isGoalie == false) orderby player.powerPlayGoals descending select new TeamLeader { name = player.fname[0] + ". " + player.lname, stat = player.powerPlayGoals.ToString() };
                     var topPPG = teamPPG.Take(10).ToList();
-                    leagueRank = string.Empty;
+                    tieRank = string.Empty;
                     currentStat = string.Empty;
 
                     for (int ldr = 0; ldr < topPPG.Count(); ldr++) {
                         if (ldr + 1 < topPPG.Count()) {
                             if (topPPG[ldr].stat == currentStat) {
-                                topPPG[ldr].rank = leagueRank;
+                                topPPG[ldr].rank = tieRank;
                             } else if (topPPG[ldr].stat == topPPG[ldr + 1].stat) {
                                 currentStat = topPPG[ldr].stat;
-                                leagueRank = string.Format("T{0}", ldr + 1);
-                                topPPG[ldr].rank = leagueRank;
+                                tieRank = string.Format("T{0}", ldr + 1);
+                                topPPG[ldr].rank = tieRank;
                             } else {
                                 topPPG[ldr].rank = (ldr + 1).ToString();
                             }
                         } else {
                             if (topPPG[ldr].stat == currentStat) {
-                                topPPG[ldr].rank = leagueRank;
+                                topPPG[ldr].rank = tieRank;
                             } else {
                                 topPPG[ldr].rank = (ldr + 1).ToString();
                             }
@@ -1172,23 +1172,23 @@ namespace StatsForSYDARIA {
 
                     var teamGaa = from player in currentTeamLeaders where (player.isGoalie == true) orderby player.gaa select new TeamLeader { name = player.fname[0] + ". " + player.lname, stat = player.gaa };
                     var topGaa = teamGaa.Take(10).ToList();
-                    leagueRank = string.Empty;
+                    tieRank = string.Empty;
                     currentStat = string.Empty;
 
                     for (int ldr = 0; ldr < topGaa.Count(); ldr++) {
                         if (ldr + 1 < topGaa.Count()) {
                             if (topGaa[ldr].stat == currentStat) {
-                                topGaa[ldr].rank = leagueRank;
+                                topGaa[ldr].rank = tieRank;
                             } else if (topGaa[ldr].stat == topGaa[ldr + 1].stat) {
                                 currentStat = topGaa[ldr].stat;
-                                leagueRank = string.Format("T{0}", ldr + 1);
-                                topGaa[ldr].rank = leagueRank;
+                                tieRank = string.Format("T{0}", ldr + 1);
+                                topGaa[ldr].rank = tieRank;
                             } else {
                                 topGaa[ldr].rank = (ldr + 1).ToString();
                             }
                         } else {
                             if (topGaa[ldr].stat == currentStat) {
-                                topGaa[ldr].rank = leagueRank;
+                                topGaa[ldr].rank = tieRank;
                             } else {
                                 topGaa[ldr].rank = (ldr + 1).ToString();
                             }
