@@ -2026,11 +2026,7 @@ namespace StatsForSYDARIA {
             try {
                 string team;
                 string goaler;
-                string scoreTime;
-                int goalInGame;
                 string inGame;
-                int goalsYTD;
-                Strength strength;
                 string txtstrength;
                 string assists;
                 string period;
@@ -2038,19 +2034,15 @@ namespace StatsForSYDARIA {
                 foreach (Goal goal in game.goals) {
                     team = string.Empty;
                     goaler = string.Empty;
-                    scoreTime = goal.clock;
-                    goalInGame = goal.goalInGame;
                     inGame = string.Empty;
-                    if (goalInGame > 1) {
-                        inGame = goalInGame.ToString() + " ";
+                    if (goal.goalInGame > 1) {
+                        inGame = goal.goalInGame.ToString() + " ";
                     }
-                    goalsYTD = goal.goalsYTD;
-                    strength = goal.strength;
                     txtstrength = string.Empty;
                     // PP and SH take precedence; EN is shown only on goals that are neither.
-                    if (strength == Strength.PP) {
+                    if (goal.strength == Strength.PP) {
                         txtstrength = " - PP";
-                    } else if (strength == Strength.SH) {
+                    } else if (goal.strength == Strength.SH) {
                         txtstrength = " - SH";
                     } else if (goal.emptyNet) {
                         txtstrength = " - EN";
@@ -2094,8 +2086,8 @@ namespace StatsForSYDARIA {
                             }
                         }
                     }
-                    boxscore += string.Format("\n{0} - {1}: {2} {3}({4})", period, team, goaler, inGame, goalsYTD);
-                    boxscore += string.Format("\n({0}) {1}{2}", assists, scoreTime, txtstrength);
+                    boxscore += string.Format("\n{0} - {1}: {2} {3}({4})", period, team, goaler, inGame, goal.goalsYTD);
+                    boxscore += string.Format("\n({0}) {1}{2}", assists, goal.clock, txtstrength);
                 }
             } catch (Exception ex) {
                 ErrorLog.Log(ex.Message);
